@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Linq;
+
+namespace ClassProxitator
+{
+    public static class ProxyCreator
+    {
+        public const string AsmName = "ClassProxitator.DynamicProxies";
+        private static readonly ConcurrentDictionary<Type, Type> Proxies = new ConcurrentDictionary<Type, Type>();
+
+        private static readonly ModuleBuilder _mb;
+        private static readonly AssemblyBuilder _ab;
+        private static readonly object _builderLocker = new object();
+
+        static ProxyCreator()
+        {
+            _ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName(AsmName), AssemblyBuilderAccess.RunAndSave);
+            _mb = _ab.DefineDynamicModule(AsmName, AsmName + ".dll");
+        }
+
+        public static Type GetProxyType<TFrom>()
+        {
+            return GetProxyType(typeof(TFrom));
+        }
+
+        public static Type GetProxyType(Type from)
+        {
+            if (!from.IsInterface)
+                throw new ArgumentException("from has to be interface", "from");
+
+            Type proxyType;
+            if (Proxies.TryGetValue(from, out proxyType))
+                return proxyType;
+            
+            TypeBuilder tb;
+            lock (_builderLocker)
+            {
+                tb = _mb.DefineType("ClassProxitator.DynamicProxies.ProxyOf_" + from.Name, TypeAttributes.Public);
+            }
+            tb.AddInterfaceImplementation(from);
+            tb.AddInterfaceImplementation(typeof(IProxyClass));
+
+            var connectionField = tb.DefineField("_connection", typeof(IConnection), FieldAttributes.Private);
+
+            //connection propertygetter
+            var prop = tb.DefineProperty("Connection", PropertyAttributes.None, typeof(IConnection), null);
+
+            var getter = tb.DefineMethod("get_Connection",
+                MethodAttributes.FamANDAssem //internal
+                | MethodAttributes.Family //protected
+                | MethodAttributes.Virtual | MethodAttributes.HideBySig
+                | MethodAttributes.SpecialName,
+                typeof(IConnection), Type.EmptyTypes);
+
+
+            var gIl = getter.GetILGenerator();
+
+            gIl.Emit(OpCodes.Ldarg_0);
+            gIl.Emit(OpCodes.Ldfld, connectionField);
+            gIl.Emit(OpCodes.Ret);
+
+            prop.SetGetMethod(getter);
+
+            //connection propertysetter
+            var setter = tb.DefineMethod("set_Connection",
+                MethodAttributes.FamANDAssem //internal
+                | MethodAttributes.Family //protected
+                | MethodAttributes.Virtual | MethodAttributes.HideBySig
+                | MethodAttributes.SpecialName,
+                null, new[] {typeof(IConnection)});
+
+
+            gIl = setter.GetILGenerator();
+
+            gIl.Emit(OpCodes.Ldarg_0);
+            gIl.Emit(OpCodes.Ldarg_1);
+            gIl.Emit(OpCodes.Stfld, connectionField);
+            gIl.Emit(OpCodes.Ret);
+
+            prop.SetSetMethod(setter);
+
+
+
+            var callMethod = typeof(IConnection).GetMethod("CallMethod");
+            foreach (var method in from.GetMethods())
+            {
+                var pms = method.GetParameters();
+
+                var m = tb.DefineMethod(method.Name, //interface implementation
+                    MethodAttributes.FamANDAssem //internal
+                   | MethodAttributes.Family //protected
+                   | MethodAttributes.Virtual | MethodAttributes.HideBySig,
+                   method.ReturnType,
+                   pms.Select(p => p.ParameterType).ToArray());
+
+                var il = m.GetILGenerator();
+
+                il.Emit(OpCodes.Ldarg_0); // load 'this'
+                il.Emit(OpCodes.Ldfld, connectionField); // load 'this'._connection
+
+                il.Emit(OpCodes.Ldstr, method.Name); // load instruction name
+
+                var arrVar = il.DeclareLocal(typeof(object[]));
+
+                il.Emit(OpCodes.Ldc_I4, pms.Length);
+                il.Emit(OpCodes.Newarr, typeof(object)); // create new object[pms.Length]
+                il.Emit(OpCodes.Stloc, arrVar); //store object[] to arrVar
+
+
+                il.Emit(OpCodes.Ldloc, arrVar);//load arrVar
+                for (var i = 0; i < pms.Length; i++)
+                {
+                    il.Emit(OpCodes.Ldc_I4, i); //parameter object index
+
+                    il.Emit(OpCodes.Ldarg, i + 1); //parameter i argument value
+                    il.Emit(OpCodes.Box, pms[i].ParameterType); // box argument value for store in object[]
+
+                    il.Emit(OpCodes.Stelem, typeof(object)); // store boxed value in previous loaded object[] at [i]
+
+                    il.Emit(OpCodes.Ldloc, arrVar); // load object[] for store in next elemnt
+                }
+
+                il.Emit(OpCodes.Call, callMethod);
+
+                if (method.ReturnType != null && method.ReturnType != typeof(void))
+                {
+                    il.Emit(OpCodes.Unbox_Any, method.ReturnType);
+                    il.Emit(OpCodes.Ret);
+                }
+                else
+                {
+                    il.Emit(OpCodes.Pop);
+                    il.Emit(OpCodes.Ret);
+
+                }
+            }
+
+            var t = tb.CreateType();
+            Proxies.TryAdd(from, t);
+            return t;
+        }
+
+        public static T GetProxy<T>(IConnection conn)
+        {
+            var proxyType = GetProxyType<T>();
+
+            var proxy = Activator.CreateInstance(proxyType);
+            (proxy as IProxyClass).Connection = conn;
+
+            return ((T)proxy);
+        }
+
+        public static void Save(string path)
+        {
+            _ab.Save(path);
+        }
+    }
+}

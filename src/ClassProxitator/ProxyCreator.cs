@@ -124,7 +124,7 @@ namespace ClassProxitator
                     il.Emit(OpCodes.Ldloc, arrVar); // load object[] for store in next elemnt
                 }
 
-                il.Emit(OpCodes.Call, callMethod);
+                il.Emit(OpCodes.Callvirt, callMethod);
 
                 if (method.ReturnType != null && method.ReturnType != typeof(void))
                 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Threading;
 #pragma warning disable 420
 namespace ClassProxitator
@@ -31,12 +32,11 @@ namespace ClassProxitator
             var back = new List<StreamProxy>();
             var server = new TcpListener(IPAddress.Any, port);
 
+            if (!Servers.TryAdd(port, server)) return back;
+            server.Start();
+
             new Thread(() =>
             {
-                if (!Servers.TryAdd(port, server)) return;                  
-                
-                server.Start();
-
                 try
                 {
                     while (true)
@@ -111,9 +111,12 @@ namespace ClassProxitator
         {
             lock (_locker)
             {
-                var name = _reader.ReadLine();
+                var line = new MemoryStream();
+                for (var b = ReadByte(); b != '\n'; b = ReadByte())
+                    line.WriteByte((byte)b);
+                var name = Encoding.UTF8.GetString(line.ToArray());
 
-                var isBoxedArray = _reader.Read();
+                var isBoxedArray = ReadByte();
                 object[] pms;
                 if (isBoxedArray == 0)
                 {
@@ -131,6 +134,16 @@ namespace ClassProxitator
             }
         }
         /// <summary>
+        /// reads one byte from the <see cref="Stream"/> itself, so that nothing is read ahead
+        /// </summary>
+        private int ReadByte()
+        {
+            var b = _reader.BaseStream.ReadByte();
+            if (b < 0)
+                throw new EndOfStreamException();
+            return b;
+        }
+        /// <summary>
         /// runs a background thread that reads <see cref="Stream"/> for instructions
         /// </summary>        
         public void RunReaderThread()
@@ -144,11 +157,6 @@ namespace ClassProxitator
                 {
                     while (true)//break only by exception
                     {
-                        if (_reader.EndOfStream)
-                        {                            
-                            Dispose();
-                            break;
-                        }
                         ReadMethodCall();
                     }
                 }

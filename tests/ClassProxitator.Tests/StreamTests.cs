@@ -60,6 +60,7 @@ namespace ClassProxitator.Tests
             proxy.RunReaderThread();
 
             Assert.Throws<InvalidOperationException>(() => proxy.RunReaderThread());
+            Assert.Equal(3, new StreamConnection(pipes.CallerRead, pipes.CallerWrite).CallMethod("Add", 1, 2));
 
             proxy.LeaveStreamsOpen = true;
             proxy.Dispose();

@@ -22,7 +22,7 @@ namespace ClassProxitator
         }
        
         private Stream _readStream, _writeStream;
-        BinaryFormatter _bf = new BinaryFormatter();
+        BinaryFormatter _bf = new BinaryFormatter { Binder = new BoxBinder() };
         private object _writeLocker = new object();
         
         public StreamConnection(Stream read, Stream write)
@@ -67,12 +67,12 @@ namespace ClassProxitator
 
                 //send to IO                                
                 _writeStream.Flush();
-            }
             
-            //next callback from other-side is result
-            var box = _bf.Deserialize(_readStream);
-            var b = (box as Box).Data;
-            return b;
+                //next callback from other-side is result
+                var box = _bf.Deserialize(_readStream);
+                var b = (box as Box).Data;
+                return b;
+            }
         }
     }
 }

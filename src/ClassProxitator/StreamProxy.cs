@@ -69,7 +69,7 @@ namespace ClassProxitator
 
         private StreamReader _reader;
         private Stream _writeStream;
-        BinaryFormatter _bf = new BinaryFormatter();
+        BinaryFormatter _bf = new BinaryFormatter { Binder = new BoxBinder() };
         private object _locker = new object();
         private Thread _thread;
         
@@ -160,7 +160,7 @@ namespace ClassProxitator
                         ReadMethodCall();
                     }
                 }
-                catch (IOException)
+                catch (Exception e) when (!(e is ThreadAbortException)) //the caller's stream ended, or a call failed: the caller is not left waiting for a result
                 {
                     Dispose();
                 }

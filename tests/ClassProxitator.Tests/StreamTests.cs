@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -83,14 +84,17 @@ namespace ClassProxitator.Tests
         [Fact]
         public void ThreadsSharingOneConnectionEachGetTheirOwnResult()
         {
-            var pipes = new PipePair();
-            new StreamProxy(pipes.ServerRead, pipes.ServerWrite, new ClassConnection(new Calc())).RunReaderThread();
-            var connection = new LockingConnection(new StreamConnection(pipes.CallerRead, pipes.CallerWrite));
+            foreach (var share in new Func<IConnection, IConnection>[] { c => new LockingConnection(c), c => c }) //a StreamConnection is shared alone too
+            {
+                var pipes = new PipePair();
+                new StreamProxy(pipes.ServerRead, pipes.ServerWrite, new ClassConnection(new Calc())).RunReaderThread();
+                var connection = share(new StreamConnection(pipes.CallerRead, pipes.CallerWrite));
 
-            var results = Enumerable.Range(0, 4).Select(t => Task.Run(() =>
-                Enumerable.Range(0, 25).All(i => (int)connection.CallMethod("Add", t * 100, i) == t * 100 + i))).ToArray();
+                var results = Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+                    Enumerable.Range(0, 25).All(i => (int)connection.CallMethod("Add", t * 100, i) == t * 100 + i))).ToArray();
 
-            Assert.All(results, r => Assert.True(r.Result));
+                Assert.All(results, r => Assert.True(r.Result));
+            }
         }
 
         [Fact]
@@ -110,6 +114,11 @@ namespace ClassProxitator.Tests
                 ProxyCreator.GetProxy<ICalc>(StreamConnection.ConnectTo("localhost", port)).Store(9);
                 Assert.Equal(9, ProxyCreator.GetProxy<ICalc>(StreamConnection.ConnectTo("localhost", port)).Stored());
                 Assert.True(WaitFor(() => proxies.Count == 2));
+
+                //a reply or an argument that is not a string or value type is refused, and a call that fails ends its connection
+                Assert.Throws<SerializationException>(() => StreamConnection.ConnectTo("localhost", port).CallMethod("GetType"));
+                Assert.ThrowsAny<Exception>(() => StreamConnection.ConnectTo("localhost", port).CallMethod("Equals", new Version(1, 2)));
+                Assert.ThrowsAny<Exception>(() => StreamConnection.ConnectTo("localhost", port).CallMethod("Nope"));
             }
             finally
             {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
 using System.Linq;
 
 namespace ClassProxitator
@@ -27,6 +28,7 @@ namespace ClassProxitator
             return GetProxyType(typeof(TFrom));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)] //one thread at a time makes a proxy type, so each interface gets one
         public static Type GetProxyType(Type from)
         {
             if (!from.IsInterface)
@@ -39,7 +41,8 @@ namespace ClassProxitator
             TypeBuilder tb;
             lock (_builderLocker)
             {
-                tb = _mb.DefineType("ClassProxitator.DynamicProxies.ProxyOf_" + from.Name, TypeAttributes.Public);
+                var name = "ClassProxitator.DynamicProxies.ProxyOf_" + from.Name;
+                tb = _mb.DefineType(_mb.GetType(name) == null ? name : name + "_" + Proxies.Count, TypeAttributes.Public); //another interface may have that short name
             }
             tb.AddInterfaceImplementation(from);
             tb.AddInterfaceImplementation(typeof(IProxyClass));
@@ -86,7 +89,7 @@ namespace ClassProxitator
 
 
             var callMethod = typeof(IConnection).GetMethod("CallMethod");
-            foreach (var method in from.GetMethods())
+            foreach (var method in from.GetMethods().Concat(from.GetInterfaces().SelectMany(i => i.GetMethods()))) //with the methods of the interfaces it inherits
             {
                 var pms = method.GetParameters();
 
@@ -116,7 +119,7 @@ namespace ClassProxitator
                 {
                     il.Emit(OpCodes.Ldc_I4, i); //parameter object index
 
-                    il.Emit(OpCodes.Ldarg, i + 1); //parameter i argument value
+                    il.Emit(OpCodes.Ldarg, (short)(i + 1)); //parameter i argument value
                     il.Emit(OpCodes.Box, pms[i].ParameterType); // box argument value for store in object[]
 
                     il.Emit(OpCodes.Stelem, typeof(object)); // store boxed value in previous loaded object[] at [i]

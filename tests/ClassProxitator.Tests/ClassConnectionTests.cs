@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Xunit;
 
-// the type maps of ClassConnection and ProxyCreator are made on first use, which is not safe for two threads at once
+// a test writes ClassConnection.DefaultMappings, a plain Dictionary that the others read as they make connections
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ClassProxitator.Tests

@@ -53,8 +53,7 @@ namespace ClassProxitator
             var prop = tb.DefineProperty("Connection", PropertyAttributes.None, typeof(IConnection), null);
 
             var getter = tb.DefineMethod("get_Connection",
-                MethodAttributes.FamANDAssem //internal
-                | MethodAttributes.Family //protected
+                MethodAttributes.Public
                 | MethodAttributes.Virtual | MethodAttributes.HideBySig
                 | MethodAttributes.SpecialName,
                 typeof(IConnection), Type.EmptyTypes);
@@ -70,8 +69,7 @@ namespace ClassProxitator
 
             //connection propertysetter
             var setter = tb.DefineMethod("set_Connection",
-                MethodAttributes.FamANDAssem //internal
-                | MethodAttributes.Family //protected
+                MethodAttributes.Public
                 | MethodAttributes.Virtual | MethodAttributes.HideBySig
                 | MethodAttributes.SpecialName,
                 null, new[] {typeof(IConnection)});
@@ -94,8 +92,7 @@ namespace ClassProxitator
                 var pms = method.GetParameters();
 
                 var m = tb.DefineMethod(method.Name, //interface implementation
-                    MethodAttributes.FamANDAssem //internal
-                   | MethodAttributes.Family //protected
+                    MethodAttributes.Public
                    | MethodAttributes.Virtual | MethodAttributes.HideBySig,
                    method.ReturnType,
                    pms.Select(p => p.ParameterType).ToArray());

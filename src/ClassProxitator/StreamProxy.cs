@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
-#pragma warning disable 420
 namespace ClassProxitator
 {    
     /// <summary>

@@ -151,7 +151,7 @@ namespace ClassProxitator
             var proxy = Activator.CreateInstance(proxyType);
             (proxy as IProxyClass).Connection = conn;
 
-            return ((T)proxy);
+            return (T)proxy;
         }
 
         public static void Save(string path)

@@ -17,8 +17,7 @@ namespace ClassProxitator
             cl.NoDelay = true;
             cl.Connect(hostName, port);
 
-            var con = new StreamConnection(cl.GetStream());
-            return con;
+            return new StreamConnection(cl.GetStream());
         }
        
         private Stream _readStream, _writeStream;
@@ -70,8 +69,7 @@ namespace ClassProxitator
             
                 //next callback from other-side is result
                 var box = _bf.Deserialize(_readStream);
-                var b = (box as Box).Data;
-                return b;
+                return (box as Box).Data;
             }
         }
     }

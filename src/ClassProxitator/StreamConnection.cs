@@ -22,7 +22,7 @@ namespace ClassProxitator
        
         private Stream _readStream, _writeStream;
         BinaryFormatter _bf = new BinaryFormatter { Binder = new BoxBinder() };
-        private object _writeLocker = new object();
+        private object _callLocker = new object();
         
         public StreamConnection(Stream read, Stream write)
         {
@@ -45,7 +45,7 @@ namespace ClassProxitator
         public object CallMethod(string name, params object[] parameters)
         {
             var nameBuffer = Encoding.UTF8.GetBytes(name + "\n");          
-            lock (_writeLocker)
+            lock (_callLocker)
             {
                 _writeStream.Write(nameBuffer, 0, nameBuffer.Length); //write method name
 

@@ -102,7 +102,7 @@ namespace ClassProxitator
                 il.Emit(OpCodes.Ldarg_0); // load 'this'
                 il.Emit(OpCodes.Ldfld, connectionField); // load 'this'._connection
 
-                il.Emit(OpCodes.Ldstr, method.Name); // load instruction name
+                il.Emit(OpCodes.Ldstr, method.Name); // load method name
 
                 var arrVar = il.DeclareLocal(typeof(object[]));
 
